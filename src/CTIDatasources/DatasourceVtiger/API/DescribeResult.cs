@@ -1,0 +1,6 @@
+namespace BravaLor.Datasources.Vtiger.RUS2015.API
+{
+    class DescribeResult
+    {
+    }
+}
