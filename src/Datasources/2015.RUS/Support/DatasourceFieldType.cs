@@ -1,0 +1,10 @@
+namespace BravaLor.Datasources.RUS2015.Support
+{
+    public enum DatasourceFieldType
+    {
+        Text,
+        LongText,
+        Phone,
+        Uri
+    }
+}
