@@ -182,6 +182,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
         protected override void DatasourceFinalize()
         {
+            FinalizeVtiger();
             _data = null;
         }
 

@@ -76,7 +76,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
             fireLog(DatasourceLogLevel.Debug, "Login with challenge result token");
             _loginResult = login(_webserviceUri,_userName, challengeResult.token, Settings.AccessKey);
-            fireLog(DatasourceLogLevel.Debug, string.Format("Logged on to Vtiger with session name"
+            fireLog(DatasourceLogLevel.Debug, string.Format("Logged on to Vtiger with session name {0}"
                 , _loginResult.sessionName));
 
             _unprocessedData = new List<JToken>();
