@@ -17,7 +17,9 @@ IResult Ok(object? result) => Results.Json(new { success = true, result });
 IResult Fail(string code, string message) => Results.Json(new { success = false, error = new { code, message } });
 string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
 
-var app = WebApplication.Create(args);
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+var app = builder.Build();
 
 app.MapMethods("/webservice.php", new[] { "GET", "POST" }, async (HttpRequest request) =>
 {
