@@ -516,8 +516,6 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
         {
             UriBuilder uri = new UriBuilder(WebserviceUri);
             uri.Path = constApiWebservicePath;
-            uri.Scheme = "https";
-            uri.Port = 443;
 
             var query = HttpUtility.ParseQueryString(uri.Query);
             query["operation"] = "query";
