@@ -187,7 +187,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
         protected void FinalizeVtiger()
         {
-            var logoutResult = logout(_webserviceUri, _loginResult.sessionName);
+            logout(_webserviceUri, _loginResult.sessionName);
 
             _loginResult = null;
         }
@@ -413,8 +413,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
                     try
                     {
-                        var returnValue = getApiResult(result);
-                        return returnValue;
+                        return getApiResult(result);
                     }
                     catch (Exception ex)
                     {
@@ -454,8 +453,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
                     try
                     {
-                        var returnValue = getApiResult(result);
-                        return returnValue;
+                        return getApiResult(result);
                     }
                     catch (Exception ex)
                     {
@@ -540,8 +538,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
                     try
                     {
-                        var returnValue = getApiResult(result);
-                        return returnValue;
+                        return getApiResult(result);
                     }
                     catch (Exception ex)
                     {
