@@ -53,7 +53,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
                 throw new ArgumentException("Invalid AccessKey: Please log in to Vtiger and visit the MyPreferences section to obtain the access key.");
 
             //Prepare events
-            OnEndpointProgressInfo += VTigerSimpleDatasource_OnEndpointProgressInfo;
+            OnEndpointProgressInfo += VtigerSimpleDatasource_OnEndpointProgressInfo;
 
             return JsonConvert.SerializeObject(_settings);
         }
@@ -186,7 +186,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
             _data = null;
         }
 
-        void VTigerSimpleDatasource_OnEndpointProgressInfo(object sender, DatasourceEndpointProgressInfoEventArgs e)
+        void VtigerSimpleDatasource_OnEndpointProgressInfo(object sender, DatasourceEndpointProgressInfoEventArgs e)
         {
             _endpointProgress = e.Progress;
             _endpointTotalRecords = e.TotalRecords;
@@ -239,9 +239,9 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
                 if (firstName != null)
                     DisplayName += string.Format("{0} ", firstName.ToString());
 
-                var LastName = Lead[@"lastname"];
-                if (LastName != null)
-                    DisplayName += string.Format("{0}", LastName.ToString());
+                var lastName = Lead[@"lastname"];
+                if (lastName != null)
+                    DisplayName += string.Format("{0}", lastName.ToString());
 
                 Type = "Lead";
             }
@@ -268,9 +268,9 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
                 if (firstName != null)
                     DisplayName += string.Format("{0} ", firstName.ToString());
 
-                var LastName = Contact[@"lastname"];
-                if (LastName != null)
-                    DisplayName += string.Format("{0}", LastName.ToString());
+                var lastName = Contact[@"lastname"];
+                if (lastName != null)
+                    DisplayName += string.Format("{0}", lastName.ToString());
 
                 Type = "Contact";
             }
@@ -293,9 +293,9 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
                 if (firstName != null)
                     DisplayName += string.Format("{0} ", firstName.ToString());
 
-                var LastName = User[@"last_name"];
-                if (LastName != null)
-                    DisplayName += string.Format("{0}", LastName.ToString());
+                var lastName = User[@"last_name"];
+                if (lastName != null)
+                    DisplayName += string.Format("{0}", lastName.ToString());
 
                 Type = "User";
             }
