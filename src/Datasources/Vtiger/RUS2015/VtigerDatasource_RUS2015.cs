@@ -296,8 +296,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
                     try
                     {
-                        var returnValue = getApiResult(result);
-                        return returnValue.ToObject<ChallengeResult>();
+                        return getApiResult(result).ToObject<ChallengeResult>();
                     }
                     catch (Exception ex)
                     {
@@ -350,8 +349,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
                     try
                     {
-                        var returnValue = getApiResult(result);
-                        return returnValue.ToObject<LoginResult>();
+                        return getApiResult(result).ToObject<LoginResult>();
                     }
                     catch (Exception ex)
                     {
@@ -494,8 +492,7 @@ namespace BravaLor.Datasources.Vtiger.RUS2015
 
                     try
                     {
-                        var returnValue = getApiResult(result);
-                        return returnValue.ToObject<DescribeResult>();
+                        return getApiResult(result).ToObject<DescribeResult>();
                     }
                     catch (Exception ex)
                     {
